@@ -16,9 +16,8 @@ using torneTec.Common.VariableAccessLib;
 using torneTec.Diagnostics;
 using torneTec.Visualization.Automation;
 using torneTec.Visualization.Instruments;
-using torneTec.Visualization.Layouter.InstrumentContainer.Properties;
+using Resources = LibraryManager.Properties.Resource;
 using torneTec.Visualization.Messages;
-using torneTec.Visualization.ServiceProviders;
 
 namespace torneTec.Visualization.Layouter
 {

@@ -2,20 +2,44 @@ using System;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
-using ModuleDistributedClasses;
 
-using torneTec.Configuration;
-using torneTec.Visualization.Layouter.Library;
 using torneTec.Common.ServiceProviderInterfaces;
 
-using torneTec.Visualization.Automation.SLWWindowsContainer;
 using torneTec.Visualization.Automation;
-using torneTec.Platform.Interop;
-using torneTec.Architecture.Instrumentation;
-using torneTec.Visualization.Layouter.Instruments;
 
 namespace torneTec.Visualization.Layouter
 {
+    /// <summary>
+    /// An element of an instrument library: one instrument type or custom instrument.
+    /// </summary>
+    public interface ILibraryElement
+    {
+        string Name { get; }
+
+        string DisplayName { get; }
+
+        IViInstrumentType AutomationObject { get; }
+    }
+
+    /// <summary>
+    /// An element of the custom instrument library.
+    /// </summary>
+    public interface ICustomLibraryElement : ILibraryElement
+    {
+    }
+
+    /// <summary>
+    /// An instrument library, loaded from an ILB file.
+    /// </summary>
+    public interface IInstrumentLibrary
+    {
+        string Name { get; }
+
+        ILibraryElement[] LibraryElements { get; }
+
+        IViInstrumentLibrary AutomationObject { get; }
+    }
+
     /// <summary>
     /// Defines the interface for adding custom libraries to instrument manager.
     /// </summary>

@@ -12,22 +12,13 @@ using System.Drawing.Drawing2D;
 using System.IO.Ports;
 using System.Threading;
 using System.Diagnostics;
-using torneTec.Visualization.Layouter.SLWSharedClasses;
-using ModuleDistributedClasses;
-using torneTec.Visualization.Layouter.Library;
 
 
 using torneTec.Common.ServiceProviderInterfaces;
-using torneTec.Common.ServiceProviders;
 
 using torneTec.Visualization.Layouter;
-using torneTec.Visualization.Automation.SLWWindowsContainer;
 using torneTec.Visualization.Automation;
-using torneTec.Platform.Interop;
-using torneTec.Architecture.Instrumentation;
-using torneTec.Visualization.Layouter.Instruments;
 
-using torneTec.Configuration;
 
 using torneTec.Common.Interop.Win32Native;
 

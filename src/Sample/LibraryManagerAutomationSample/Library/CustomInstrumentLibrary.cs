@@ -1,9 +1,6 @@
 using CmnDsConfigurationInterfaces;
-using CmnDSTypes.BaseTypes;
-using torneTec.Common.Configuration;
 using torneTec.Visualization;
 using torneTec.Visualization.Instruments;
-using torneTec.Visualization.Instruments.Controller;
 using LibraryManager;
 using System;
 using System.Drawing;

@@ -48,6 +48,26 @@ namespace LibraryManager.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
+        internal static global::System.Drawing.Bitmap ConnectionAssignment {
+            get {
+                object obj = ResourceManager.GetObject("ConnectionAssignment", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
+        internal static global::System.Drawing.Bitmap GroupImage {
+            get {
+                object obj = ResourceManager.GetObject("GroupImage", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to There is no custom library yet. Use &quot;Add to library&quot; to add custom library..
         /// </summary>
         internal static string IMPORT_NO_CUSTOM_LIBRRAY {
