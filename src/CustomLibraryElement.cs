@@ -624,7 +624,7 @@ namespace torneTec.Visualization.Layouter
             LibraryElementList = new List<ILibraryElement>();
 
             var charsToTrim = ".ilb".ToCharArray();
-            Name = pathToIlbFile.Substring(pathToIlbFile.LastIndexOf("\\") + 1);
+            Name = Path.GetFileName(pathToIlbFile);
             Name = Name.TrimEnd(charsToTrim);
             ILBFilePath = pathToIlbFile;
             Load();

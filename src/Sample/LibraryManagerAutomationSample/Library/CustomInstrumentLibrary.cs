@@ -183,7 +183,7 @@ namespace torneTec.Visualization.Layouter
                 if (environment != null)
                 {
                     ilbFile = environment.ApplicationSettingsPath;
-                    ilbFile += "\\CustomInstruments.ilb";
+                    ilbFile = Path.Combine(ilbFile, "CustomInstruments.ilb");
 
                     if (!File.Exists(ilbFile))
                     {
@@ -240,7 +240,7 @@ namespace torneTec.Visualization.Layouter
                     if (environment != null)
                     {
                         ilbFile = environment.ApplicationSettingsPath;
-                        ilbFile += "\\CustomInstruments.ilb";
+                        ilbFile = Path.Combine(ilbFile, "CustomInstruments.ilb");
 
                         if (!File.Exists(ilbFile))
                         {

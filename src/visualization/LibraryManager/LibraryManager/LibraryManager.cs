@@ -217,7 +217,7 @@ namespace torneTec.Visualization.Layouter
             // There must be a custom library inside the libraries list
             if( CustomLibrary == null )
             {
-                string path = pathToIlbFiles + "\\CustomInstruments.ilb";
+                string path = Path.Combine( pathToIlbFiles, "CustomInstruments.ilb" );
                 CustomLibrary = new CustomInstrumentLibrary( path );
 
                 // Create the file if it does not exist
