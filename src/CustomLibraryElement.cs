@@ -135,6 +135,12 @@ namespace torneTec.Visualization.Layouter
             {
                 InstrumentType = typeof(CustomLibraryElement);
             }
+            InstrumentTypeInternal = InstrumentType;
+
+            var multiAccessStream = new MultiAccessStream();
+            new BinaryFormatter().Serialize(multiAccessStream, instrumentCoreList);
+            SerializeList(new InstrumentList(instrumentCoreList), ref multiAccessStream);
+            InstrumentStream = multiAccessStream;
             Name = name;
             DisplayName = name;
             DefaultWidth = size.Size.Width;

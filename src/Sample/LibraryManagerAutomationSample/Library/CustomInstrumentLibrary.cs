@@ -14,7 +14,7 @@ namespace torneTec.Visualization.Layouter
     /// Defines an instrument library for custom libraries.
     /// </summary>
     [Serializable]
-    public class CustomInstrumentLibrary : InstrumentLibrary
+    public class CustomInstrumentLibrary : InstrumentLibrary, ICustomInstrumentLibrary
     {
         private bool isDirty = false;
 
@@ -87,6 +87,19 @@ namespace torneTec.Visualization.Layouter
 
             LibraryElementList.Add(libraryElement);
             IsDirty = true;
+
+            return libraryElement;
+        }
+
+        /// <inheritdoc/>
+        public ICustomLibraryElement Add(IInstrumentCore[] instruments, string displayName, object icon)
+        {
+            var libraryElement = new CustomLibraryElement(instruments, displayName)
+            {
+                Icon = icon
+            };
+
+            Add(libraryElement);
 
             return libraryElement;
         }
