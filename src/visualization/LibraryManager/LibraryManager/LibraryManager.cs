@@ -143,7 +143,7 @@ namespace torneTec.Visualization.Layouter
             List<ILibraryElement> newLibraryElements = new List<ILibraryElement>();
             try
             {
-                CustomInstrumentLibrary newLibrary = new CustomInstrumentLibrary( pathToIlbFile );
+                InstrumentLibrary newLibrary = new InstrumentLibrary( pathToIlbFile );
                 newLibraryElements = newLibrary.LibraryElementList;
                 
                 foreach( ILibraryElement le in newLibrary.LibraryElementList )
