@@ -25,7 +25,7 @@ namespace torneTec.Visualization.Layouter.Tests
                 () => library.Add(NewCustomElement("Custom")),
                 () => library.Add((LibraryElement)NewCustomElement("Element")),
                 () => library.Add(new LibraryElement(typeof(Lamp))),
-                () => ((ICustomInstrumentLibrary)library).Add(new IInstrumentCore[] { gauge }, "Instruments", null),
+                () => ((ICustomInstrumentLibrary)library).Add(new IInstrumentCore[] { gauge }, "Instruments", typeof(CustomLibraryElement.GroupIcon)),
             };
 
             foreach (var add in adds)
@@ -37,6 +37,7 @@ namespace torneTec.Visualization.Layouter.Tests
 
             Assert.Equal(new[] { "Selection", "Stream", "Custom", "Element", "Lamp", "Instruments" }, library.LibraryElements.Select(element => element.DisplayName));
             Assert.All(library.LibraryElements.OfType<CustomLibraryElement>(), element => Assert.Same(library, element.Owner));
+            Assert.Equal(typeof(CustomLibraryElement.GroupIcon), ((LibraryElement)library.LibraryElements.Last()).Icon);
         }
 
         [Fact]
