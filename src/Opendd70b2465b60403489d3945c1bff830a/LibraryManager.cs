@@ -19,7 +19,6 @@ using torneTec.Common.ServiceProviderInterfaces;
 using torneTec.Visualization.Layouter;
 using torneTec.Visualization.Automation;
 
-
 using torneTec.Common.Interop.Win32Native;
 
 namespace torneTec.Visualization.Layouter
