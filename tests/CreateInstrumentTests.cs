@@ -55,8 +55,9 @@ namespace torneTec.Visualization.Layouter.Tests
         public void CustomElementCreatesItsInstrumentsAtTheRequestedPlace()
         {
             var instruments = new IInstrumentCore[] { new Gauge { Position = new Rectangle(10, 10, 20, 20) }, new Lamp { Position = new Rectangle(40, 10, 20, 20) } };
-            ((ICustomInstrumentLibrary)StartManager().CustomLibrary).Add(instruments, "Panel", null);
-            ServiceProvider.Instance.GetService<ILibraryManager>().Libraries.OfType<CustomInstrumentLibrary>().Single().Save();
+            var library = StartManager().CustomLibrary;
+            ((ICustomInstrumentLibrary)library).Add(instruments, "Panel", null);
+            library.Save();
             var element = (CustomLibraryElement)StartManager().CustomLibrary.LibraryElements.Single();
             var manager = new InstrumentManager();
 
