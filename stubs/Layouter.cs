@@ -178,11 +178,8 @@ namespace torneTec.Visualization.Layouter
     {
         public InstrumentCreateObject(InstrumentManager manager, InstrumentCore instrument)
         {
-            Manager = manager;
             Instrument = instrument;
         }
-
-        public InstrumentManager Manager { get; }
 
         public InstrumentCore Instrument { get; }
     }
