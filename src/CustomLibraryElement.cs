@@ -629,9 +629,7 @@ namespace torneTec.Visualization.Layouter
         {
             LibraryElementList = new List<ILibraryElement>();
 
-            var charsToTrim = ".ilb".ToCharArray();
-            Name = Path.GetFileName(pathToIlbFile);
-            Name = Name.TrimEnd(charsToTrim);
+            Name = Path.GetFileNameWithoutExtension(pathToIlbFile);
             ILBFilePath = pathToIlbFile;
             Load();
         }

@@ -13,13 +13,13 @@ namespace torneTec.Visualization.Layouter.Tests
         [Fact]
         public void InitializeLoadsTheLibrariesOfTheFolder()
         {
-            WriteLibrary(Path.Combine("Sub", "Basic.ilb"), new LibraryElement(typeof(Gauge)), new LibraryElement(typeof(string)));
+            WriteLibrary(Path.Combine("Sub", "Digital.ilb"), new LibraryElement(typeof(Gauge)), new LibraryElement(typeof(string)));
             var searchManager = new SearchManager();
             ServiceProvider.Instance.RegisterService(searchManager, typeof(ISearchCriteriaManager).GUID);
 
             var manager = StartManager();
 
-            Assert.Equal(new[] { "Basic", "Custom Instruments" }, manager.Libraries.Select(library => library.Name));
+            Assert.Equal(new[] { "Digital", "Custom Instruments" }, manager.Libraries.Select(library => library.Name));
             Assert.Equal(new[] { "Gauge" }, manager.Libraries[0].LibraryElements.Select(element => element.Name));
             Assert.Same(manager.CustomLibrary, manager.Libraries[1]);
             Assert.True(File.Exists(Path.Combine(Folder, "CustomInstruments.ilb")));
