@@ -129,7 +129,7 @@ namespace torneTec.Visualization.Layouter
             if (instruments.Length == 1)
             {
                 InstrumentType = instrumentTypeList[0];
-                Initialize(InstrumentTypeInternal);
+                Initialize(InstrumentType);
             }
             else
             {

@@ -38,6 +38,7 @@ namespace torneTec.Visualization.Layouter.Tests
             Assert.Equal(new[] { "Selection", "Stream", "Custom", "Element", "Lamp", "Instruments" }, library.LibraryElements.Select(element => element.DisplayName));
             Assert.All(library.LibraryElements.OfType<CustomLibraryElement>(), element => Assert.Same(library, element.Owner));
             Assert.Equal(typeof(CustomLibraryElement.GroupIcon), ((LibraryElement)library.LibraryElements.Last()).Icon);
+            Assert.True(((LibraryElement)library.LibraryElements.Last()).AttributesFilled);
         }
 
         [Fact]
