@@ -71,6 +71,11 @@ namespace torneTec.Visualization.Layouter.Tests
             ServiceAccess.RegisterService<IEnvironmentAccessor>(new SettingsEnvironment(SettingsFolder));
             var library = StartManager().CustomLibrary;
             library.Add(NewCustomElement("Pump"));
+            using (File.Open(Path.Combine(SettingsFolder, "CustomInstruments.ilb"), FileMode.OpenOrCreate, FileAccess.Read, FileShare.None))
+            {
+                library.Save();
+            }
+            Assert.True(library.IsDirty);
             library.Save();
             library.Add(NewCustomElement("Valve"));
             library.IsDirty = false;

@@ -294,12 +294,11 @@ namespace torneTec.Visualization.Layouter
 
                     stream.Flush();
                     stream.Close();
+                    isDirty = false;
                 }
                 catch (Exception)
                 {
                 }
-
-                isDirty = false;
             }
         }
     }
