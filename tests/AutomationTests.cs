@@ -36,9 +36,11 @@ namespace torneTec.Visualization.Layouter.Tests
             Assert.True(libraries.Contains("Custom Instruments"));
             Assert.True(libraries.Contains(0));
             Assert.False(libraries.Contains("Missing"));
+            Assert.False(libraries.Contains(2));
             Assert.Equal(2, basic.Count);
             Assert.True(basic.Contains("Lamp"));
             Assert.False(basic.Contains("Pump"));
+            Assert.False(basic.Contains(-1));
             Assert.Equal("Gauge", basic.Item(0).Name);
             Assert.Equal(new[] { "Basic", "Custom Instruments", "Gauge", "Lamp" }, names);
             Assert.Equal("Pump", pump.Name);

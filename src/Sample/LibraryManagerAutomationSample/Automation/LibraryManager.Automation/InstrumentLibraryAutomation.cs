@@ -134,7 +134,14 @@ namespace torneTec.Visualization.Layouter
         /// </summary>
         bool IInstrumentLibraryInternal.Contains(object index)
         {
-            return ((IViInstrumentLibrary)this).Item(index) != null;
+            try
+            {
+                return ((IViInstrumentLibrary)this).Item(index) != null;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return false;
+            }
         }
 
         /// <summary>

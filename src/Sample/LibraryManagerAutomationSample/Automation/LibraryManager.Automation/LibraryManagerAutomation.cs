@@ -103,7 +103,14 @@ namespace torneTec.Visualization.Layouter
 
         bool IInstrumentLibrariesInternal.Contains(object index)
         {
-            return ((IViInstrumentLibraries)this).Item(index) != null;
+            try
+            {
+                return ((IViInstrumentLibraries)this).Item(index) != null;
+            }
+            catch (IndexOutOfRangeException)
+            {
+                return false;
+            }
         }
 
         IEnumerator IInstrumentLibrariesInternal.GetEnumerator()
