@@ -101,12 +101,16 @@ namespace torneTec.Visualization.Layouter.Tests
             {
                 CreateInstrumentWorker.AddInstrument(element, manager, new Rectangle(0, 0, 10, 10), null);
                 CreateInstrumentWorker.AddInstrument(element, manager, new Rectangle(20, 0, 10, 10), null);
+                Thread.Sleep(200); // the worker posts; a request now starts a second worker, whose post comes after the first
+                CreateInstrumentWorker.AddInstrument(element, manager, new Rectangle(40, 0, 10, 10), null);
+                Thread.Sleep(200);
             }, null);
-            SpinWait.SpinUntil(() => manager.Instruments.Count == 2, 10000);
+            SpinWait.SpinUntil(() => manager.Instruments.Count == 3, 10000);
             loop.Send(state => { }, null);
 
-            Assert.Equal(new[] { new Rectangle(0, 0, 10, 10), new Rectangle(20, 0, 10, 10) }, manager.Instruments.Select(instrument => instrument.Position));
-            Assert.Equal(new[] { loop.Thread, loop.Thread }, creatingThreads);
+            Assert.Null(loop.PostError);
+            Assert.Equal(new[] { new Rectangle(0, 0, 10, 10), new Rectangle(20, 0, 10, 10), new Rectangle(40, 0, 10, 10) }, manager.Instruments.Select(instrument => instrument.Position));
+            Assert.Equal(new[] { loop.Thread, loop.Thread, loop.Thread }, creatingThreads);
             Assert.True(manager.AllowWindowLayering);
             Assert.True(manager.ContainerWindow.TransparentWindow.AllowInvalidate);
         }

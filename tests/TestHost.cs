@@ -84,7 +84,15 @@ namespace torneTec.Visualization.Layouter.Tests
 
         public Thread Thread { get; }
 
-        public override void Post(SendOrPostCallback d, object state) => queue.Add(() => d(state));
+        /// <summary>
+        /// Gets what the last posted callback that failed threw.
+        /// </summary>
+        public Exception PostError { get; private set; }
+
+        public override void Post(SendOrPostCallback d, object state) => queue.Add(() =>
+        {
+            try { d(state); } catch (Exception e) { PostError = e; }
+        });
 
         public override void Send(SendOrPostCallback d, object state)
         {

@@ -96,6 +96,10 @@ namespace torneTec.Visualization.Layouter
 
         private static void post(object o)
         {
+            // an earlier post has already created and cleared what this worker saw queued
+            if (m_CreateList.Count == 0)
+                return;
+
             // save the current cursor indicator
             Cursor oldCursor = Cursor.Current;
             Cursor.Current = Cursors.WaitCursor;
