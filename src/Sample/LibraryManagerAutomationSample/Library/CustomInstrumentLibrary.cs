@@ -110,7 +110,7 @@ namespace torneTec.Visualization.Layouter
         /// <param name="libraryElement">The library element.</param>
         public void Add(CustomLibraryElement libraryElement)
         {
-            libraryElement.Owner = this as CustomInstrumentLibrary;
+            libraryElement.Owner = this;
             LibraryElementList.Add(libraryElement);
             IsDirty = true;
         }
@@ -146,11 +146,11 @@ namespace torneTec.Visualization.Layouter
 
             foreach (var instrument in LibraryElements)
             {
-                var libaryElement = instrument as LibraryElement;
+                var libraryElement = instrument as LibraryElement;
 
-                if (libaryElement != null)
+                if (libraryElement != null)
                 {
-                    formatter.Serialize(stream, libaryElement);
+                    formatter.Serialize(stream, libraryElement);
                 }
             }
         }
@@ -189,8 +189,6 @@ namespace torneTec.Visualization.Layouter
 
             try
             {
-                ilbFile = string.Empty;
-
                 IEnvironmentAccessor environment = ServiceProvider.Instance.GetService<IEnvironmentAccessor>();
 
                 if (environment != null)
@@ -284,11 +282,11 @@ namespace torneTec.Visualization.Layouter
 
                     foreach (var instrument in LibraryElements)
                     {
-                        var libaryElement = instrument as LibraryElement;
+                        var libraryElement = instrument as LibraryElement;
 
-                        if (libaryElement != null)
+                        if (libraryElement != null)
                         {
-                            formatter.Serialize(stream, libaryElement);
+                            formatter.Serialize(stream, libraryElement);
                         }
                     }
 
