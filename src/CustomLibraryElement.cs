@@ -71,12 +71,12 @@ namespace torneTec.Visualization.Layouter
         {
             if (selectionList.Count == 1)
             {
-                var instType = selectionList.GetItem(0) as InstrumentCore;
-                if (instType != null)
+                var instrument = selectionList.GetItem(0) as InstrumentCore;
+                if (instrument != null)
                 {
-                    InstrumentType = instType.GetType();
+                    InstrumentType = instrument.GetType();
                     Initialize(InstrumentType);
-                    UpdateConnectionAssignmentParameter(instType);
+                    UpdateConnectionAssignmentParameter(instrument);
                 }
                 else
                 {
@@ -537,9 +537,8 @@ namespace torneTec.Visualization.Layouter
                     var baseTypes = new List<BaseType>();
                     foreach (var child in connectableInstruments.OfType<IInstrumentCore>())
                     {
-                        var obj = child as object;
-                        var characteristicAttr = Attribute.GetCustomAttribute(obj.GetType(), typeof (VariableCharacteristicAttribute)) as VariableCharacteristicAttribute;
-                        var supportedTypeAttr = Attribute.GetCustomAttribute(obj.GetType(), typeof(SupportedDataTypeAttribute)) as SupportedDataTypeAttribute;
+                        var characteristicAttr = Attribute.GetCustomAttribute(child.GetType(), typeof (VariableCharacteristicAttribute)) as VariableCharacteristicAttribute;
+                        var supportedTypeAttr = Attribute.GetCustomAttribute(child.GetType(), typeof(SupportedDataTypeAttribute)) as SupportedDataTypeAttribute;
                         if (characteristicAttr != null)
                         {
                             varChar.AddRange(characteristicAttr.VariableCharacteristics);
