@@ -89,8 +89,7 @@ namespace torneTec.Visualization.Layouter
             }
             while (loop == true);
 
-            Object o = m_CreateList;
-            asyncOp.Post(post, o);
+            asyncOp.Post(post, m_CreateList);
             workerThread = null;
         }
 
